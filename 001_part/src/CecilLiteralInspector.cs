@@ -49,12 +49,12 @@ internal static class CecilLiteralInspector {
         int ldstrCount = 0;
         List<object> errors = new List<object>();
 
-        string assembly = Path.GetFullPath(args[0]);
-        string assemblyHashBefore = Sha(assembly);
-        DefaultAssemblyResolver resolver = new DefaultAssemblyResolver();
-        resolver.AddSearchDirectory(Path.GetDirectoryName(assembly));
-
         try {
+            string assembly = Path.GetFullPath(args[0]);
+            string assemblyHashBefore = Sha(assembly);
+            DefaultAssemblyResolver resolver = new DefaultAssemblyResolver();
+            resolver.AddSearchDirectory(Path.GetDirectoryName(assembly));
+
             // InMemory loads the whole file into memory, so no handle on the library stays open
             // while the methods are walked, and the second hash reads the file freely.
             using (ModuleDefinition module = ModuleDefinition.ReadModule(assembly, new ReaderParameters {
