@@ -222,14 +222,10 @@ def main():
     if not os.path.isdir(game) or not any(patch_files(package)):
         emit("result", "게임 폴더 또는 한글패치 파일을 찾지 못했습니다. 아무것도 변경하지 않았습니다.")
         ok = None
-    elif args.restore:
-        ok = restore_files(game, package)
-        if not args.file_only:
-            ok = register(game, package, True) and ok
     else:
-        ok = install_files(game, package)
+        ok = (restore_files if args.restore else install_files)(game, package)
         if not args.file_only:
-            ok = register(game, package, False) and ok
+            ok = register(game, package, args.restore) and ok
     if args.command:
         # Started by Steam through the launch options: the game runs whether or not applying worked.
         sys.exit(subprocess.call(args.command))
