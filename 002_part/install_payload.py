@@ -24,7 +24,8 @@ def patch_files(package):
     root = os.path.join(package, "payload", "files")
     for folder, _, names in os.walk(root):
         for name in sorted(names):
-            yield os.path.relpath(os.path.join(folder, name), root)
+            path = os.path.join(folder, name)
+            yield os.path.relpath(path, root), path
 
 
 def copy(source, target):
@@ -38,8 +39,8 @@ def same(a, b):
 
 def install_files(game, package):
     ok = True
-    for rel in patch_files(package):
-        patch, target = os.path.join(package, "payload", "files", rel), os.path.join(game, rel)
+    for rel, patch in patch_files(package):
+        target = os.path.join(game, rel)
         if same(patch, target):
             emit("progress", "이미 적용됨: " + rel)
             continue
@@ -56,8 +57,8 @@ def install_files(game, package):
 
 def restore_files(game, package):
     ok = True
-    for rel in patch_files(package):
-        patch, target = os.path.join(package, "payload", "files", rel), os.path.join(game, rel)
+    for rel, patch in patch_files(package):
+        target = os.path.join(game, rel)
         backup = os.path.join(package, "backup", "files", rel)
         try:
             if os.path.isfile(backup):
