@@ -324,20 +324,20 @@ internal static class AncientKingdomsPersistentInstaller
     {
         // Console streams are switched to UTF-8 without a BOM so the JSON summary and Korean text
         // reach a redirected stdout intact.
-        try { System.Console.SetOut(new StreamWriter(System.Console.OpenStandardOutput(), Utf8) { AutoFlush = true }); } catch { }
-        try { System.Console.SetError(new StreamWriter(System.Console.OpenStandardError(), Utf8) { AutoFlush = true }); } catch { }
+        try { Console.SetOut(new StreamWriter(Console.OpenStandardOutput(), Utf8) { AutoFlush = true }); } catch { }
+        try { Console.SetError(new StreamWriter(Console.OpenStandardError(), Utf8) { AutoFlush = true }); } catch { }
         InstallerOptions options;
         try { options = Parse(args); }
         catch (Exception ex)
         {
-            try { System.Console.Error.WriteLine(ex.Message); } catch { }
+            try { Console.Error.WriteLine(ex.Message); } catch { }
             // Options failed to parse, so --silent is checked in the raw arguments.
             if (!args.Contains("--silent")) MessageBox.Show("실행 옵션을 확인해 주세요. --help로 사용법을 볼 수 있습니다.", "MELNONEX 한글패치", MessageBoxButtons.OK, MessageBoxIcon.Error);
             return 2;
         }
         if (options.Help)
         {
-            try { System.Console.Out.WriteLine("AncientKingdomsPersistentInstaller --game-dir <folder> --install|--restore [--silent] [--file-only]"); } catch { }
+            try { Console.Out.WriteLine("AncientKingdomsPersistentInstaller --game-dir <folder> --install|--restore [--silent] [--file-only]"); } catch { }
             return 0;
         }
         // --silent on its own runs an install, because Restore defaults to false. An action
