@@ -81,7 +81,7 @@ internal static class CecilLiteralInspector {
                                     instructions = instructions.Select(i => new {
                                         offset = i.Offset,
                                         opcode = i.OpCode.Name,
-                                        operand = i.Operand is string ? (string)i.Operand : (i.Operand == null ? null : i.Operand.ToString())
+                                        operand = i.Operand == null ? null : i.Operand.ToString()
                                     }).ToArray()
                                 };
                                 output.WriteLine(serializer.Serialize(record));
